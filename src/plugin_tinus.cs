@@ -105,13 +105,11 @@ namespace plugins
             string enviarLoteRpsEnvio = docAssinado.OuterXml;
             string nomeArquivo = envio.Arquivo;
 
-            // When the file name is null, nothing is written and resposta is never assigned, so
-            // the caller gets back whatever value it passed in.
+            // When the file name is null, nothing is written and resposta reports the error.
             if (nomeArquivo != null)
             {
                 // ".xml" is only appended when the name has no dot at all. A name such as "lote.1"
-                // is kept as it is, and the query below will then not find it, because the query
-                // always appends ".xml".
+                // is kept as it is, and the query below follows the same rule.
                 if (!nomeArquivo.Contains("."))
                 {
                     nomeArquivo += ".xml";
@@ -135,6 +133,7 @@ namespace plugins
             else
             {
                 Log.WriteLine("ERRO: Nome do arquivo está vazio!");
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nome do arquivo está vazio!</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
             }
         }
 
@@ -145,16 +144,14 @@ namespace plugins
 
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            // The file is read outside the try block, so a missing file raises an exception to the
-            // caller instead of producing the E99 response. The name used here is envio.Arquivo
-            // plus ".xml", which matches the sending side only when the name was sent without a
-            // dot.
-            StreamReader sr = new StreamReader(url + "\\" + envio.Arquivo + ".xml");
-            string xml = sr.ReadToEnd();
-            sr.Close();
-
+            // A missing file gives the E99 response. As on the sending side, ".xml" is appended
+            // only when envio.Arquivo has no dot.
             try
             {
+                StreamReader sr = new StreamReader(url + "\\" + envio.Arquivo + (envio.Arquivo.Contains(".") ? "" : ".xml"));
+                string xml = sr.ReadToEnd();
+                sr.Close();
+
                 XmlDocument docAssinado = new XmlDocument();
                 // Setting the resolver to null stops the saved file from pulling in external DTDs
                 // or entities while it is loaded.
@@ -184,9 +181,7 @@ namespace plugins
             catch (Exception ex)
             {
                 Log.WriteLine("Erro: " + ex.Message);
-                // ex.Message is inserted without escaping, so a message containing "<" or "&"
-                // makes this response malformed.
-                resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>"+ex.Message+"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>"+System.Security.SecurityElement.Escape(ex.Message)+"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
             }
         }
 
@@ -462,11 +457,14 @@ namespace plugins
                         d.Endereco.CodigoMunicipioSpecified = s.Endereco.CodigoMunicipioSpecified;
                         d.Endereco.CodigoMunicipio = s.Endereco.CodigoMunicipio;
                         d.Endereco.Uf = s.Endereco.Uf;
-                        d.Endereco.CepSpecified = true;
-                        // int.Parse requires the CEP to contain digits only. Formatted input such
-                        // as "12345-678", or a null value, throws an exception, and a leading zero
-                        // is lost.
-                        d.Endereco.Cep = int.Parse(s.Endereco.Cep);
+                        // Only the digits of the CEP are kept, so "12345-678" is sent as 12345678,
+                        // and a missing CEP is left out. A leading zero is lost.
+                        string cep = System.Text.RegularExpressions.Regex.Replace(s.Endereco.Cep ?? "", "[^0-9]", "");
+                        d.Endereco.CepSpecified = cep != "";
+                        if (d.Endereco.CepSpecified)
+                        {
+                            d.Endereco.Cep = int.Parse(cep);
+                        }
                     }
 
                     if (s.Contato != null)

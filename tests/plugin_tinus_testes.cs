@@ -138,12 +138,20 @@ namespace tests
         [Fact]
         public void EnviarLoteRpsSemCertificadoOuSemArquivo()
         {
-            Assert.Contains("<Codigo>00</Codigo>", Envia("pasta_sem_certificado", null));
-            Assert.Empty(LeArquivo("pasta_sem_certificado\\lote1.xml").GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl));
+            BeltaroEnviarLoteRpsEnvio envio = LeLote("lote1");
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep = "89000-000";
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Endereco = new nfsetipos.tcEndereco();
+            string resposta = null;
+            plugin.BeltaroEnviarLoteRps(envio, "pasta_sem_certificado", null, ref resposta);
+            Assert.Contains("<Codigo>00</Codigo>", resposta);
+            XmlDocument doc = LeArquivo("pasta_sem_certificado\\lote1.xml");
+            Assert.Empty(doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl));
+            Assert.Equal(1, doc.GetElementsByTagName("Cep").Count);
+            Assert.Equal("89000000", Valor(doc, "Cep", 0));
 
-            string resposta = "anterior";
+            resposta = "anterior";
             plugin.BeltaroEnviarLoteRps(LeLote(null), "pasta_sem_arquivo", null, ref resposta);
-            Assert.Equal("anterior", resposta);
+            Assert.Contains("<Codigo>E99</Codigo>", resposta);
             Assert.False(Directory.Exists("pasta_sem_arquivo"));
         }
 
