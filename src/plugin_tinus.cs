@@ -43,7 +43,7 @@ namespace plugins
             xmls.Serialize(mem, env);
             mem.Seek(0, SeekOrigin.Begin);
             byte[] b = new byte[mem.Length];
-            mem.Read(b, 0, checked((int)mem.Length));
+            mem.Read(b, 0, (int)mem.Length);
             string enviar = Encoding.UTF8.GetString(b);
             Log.WriteLine("ENVIO convertido\r\n" + enviar);
 
@@ -349,7 +349,7 @@ namespace plugins
 
 
                 // Calcula Valor ISS Retido
-                if ((int)origDadosServico.IssRetido == 1)  // verifica se iss foi retido, enviado pelo programa
+                if (origDadosServico.IssRetido == 1)  // verifica se iss foi retido, enviado pelo programa
                 {
                     destDadosVal.ValorIssRetidoSpecified = true;
                     destDadosVal.ValorIssRetido = decimal.Parse(destDadosVal.ValorIss.ToString("########0.00")); // Pega Valor do ISSQN e joga para ISS Retido
