@@ -102,7 +102,6 @@ namespace plugins
                 }
             }
 
-            string enviarLoteRpsEnvio = docAssinado.OuterXml;
             string nomeArquivo = envio.Arquivo;
 
             // When the file name is null, nothing is written and resposta reports the error.
